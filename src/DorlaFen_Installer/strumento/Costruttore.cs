@@ -174,7 +174,9 @@ namespace InstallerDorlaFen
                 throw new ErroreStrumento(1, "Cartella del progetto non trovata: " + progetto);
             }
 
+            bool logattivo = Globali.glologattivo;
             Dictionary<string, object> comuni = Impostazioni.Caricafnz(Globali.glocartellastrumento, o.cfg);
+            Globali.glologattivo |= logattivo;
             string filetipo = string.IsNullOrEmpty(o.fileinstaller)
                 ? Path.Combine(progetto, Globali.glonomefileinstaller)
                 : o.fileinstaller;
