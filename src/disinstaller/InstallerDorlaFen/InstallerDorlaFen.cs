@@ -133,7 +133,8 @@ namespace InstallerDorlaFen
             {
                 InfoProcesso info = new InfoProcesso();
                 info.id = p.Id;
-                info.nome = p.ProcessName;
+                try { info.nome = p.ProcessName; }
+                catch (InvalidOperationException) { continue; }   // uscito nel frattempo
                 try { info.percorso = p.MainModule.FileName; }
                 catch { info.percorso = ""; }
                 lista.Add(info);
