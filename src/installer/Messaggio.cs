@@ -32,9 +32,8 @@ namespace InstallerDorlaFen
 
                 Label l = new Label();
                 l.Text = testo;
-                l.AutoSize = true;
-                l.MaximumSize = new Size(460, 0);
-                l.Location = new Point(24, 20);
+                Size misura = TextRenderer.MeasureText(testo, f.Font, new Size(460, 0), TextFormatFlags.WordBreak);
+                l.SetBounds(24, 20, Math.Min(460, misura.Width) + 8, misura.Height + 8);
                 l.ForeColor = Tema.glotestoinput;
                 l.UseMnemonic = false;
 
@@ -55,8 +54,7 @@ namespace InstallerDorlaFen
                 f.Controls.Add(l);
                 f.Controls.Add(striscia);
                 f.Controls.Add(barra);
-                Size misura = l.GetPreferredSize(new Size(460, 0));
-                f.ClientSize = new Size(Math.Max(360, Math.Min(460, misura.Width) + 56), misura.Height + 40 + barra.Height);
+                f.ClientSize = new Size(Math.Max(360, l.Width + 48), l.Height + 36 + barra.Height);
                 f.ShowDialog(proprietario);
             }
             return scelta;
