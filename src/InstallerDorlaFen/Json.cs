@@ -57,7 +57,7 @@ namespace InstallerDorlaFen
         public static double Numerofnz(object o, string chiave, double predefinito)
         {
             object v = Valorefnz(o, chiave);
-            if (v is long || v is double || v is int)
+            if (v is long || v is double)
             {
                 return Convert.ToDouble(v, CultureInfo.InvariantCulture);
             }
