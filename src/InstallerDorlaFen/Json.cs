@@ -41,10 +41,6 @@ namespace InstallerDorlaFen
             {
                 return Convert.ToString(v, CultureInfo.InvariantCulture);
             }
-            if (v is bool)
-            {
-                return (bool)v ? "true" : "false";
-            }
             return predefinito;
         }
 
@@ -353,9 +349,9 @@ namespace InstallerDorlaFen
             {
                 sb.Append((bool)v ? "true" : "false");
             }
-            else if (v is double || v is float)
+            else if (v is double)
             {
-                sb.Append(Convert.ToDouble(v).ToString("R", CultureInfo.InvariantCulture));
+                sb.Append(((double)v).ToString("R", CultureInfo.InvariantCulture));
             }
             else if (v is IDictionary)
             {
