@@ -766,6 +766,7 @@ namespace InstallerDorlaFen
 
             // ------------------------- Avvio dell'app e fine
             progresso(97, "Completamento...");
+            List<string> avviati = new List<string>();
             if (sc.avviadopo)
             {
                 for (int i = 0; i < exeElenco.Count; i++)
@@ -778,10 +779,30 @@ namespace InstallerDorlaFen
                     try
                     {
                         sistema.Avviaprogrammafnz(destexe, Json.Testofnz(exeElenco[i], "parametri", ""), cartella);
+                        avviati.Add(destexe);
                     }
                     catch (Exception e)
                     {
                         ris.avvisi.Add("Avvio non riuscito: " + e.Message);
+                    }
+                }
+            }
+            // Si riaprono i programmi chiusi prima dell'installazione, se il file c'e' ancora.
+            if (opzioni.riapri)
+            {
+                foreach (string chiuso in nonchiudibili)
+                {
+                    if (avviati.Exists(a => string.Equals(a, chiuso, StringComparison.OrdinalIgnoreCase)) || !File.Exists(chiuso))
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        sistema.Avviaprogrammafnz(chiuso, "", Path.GetDirectoryName(chiuso));
+                    }
+                    catch (Exception e)
+                    {
+                        ris.avvisi.Add("Riapertura non riuscita: " + e.Message);
                     }
                 }
             }

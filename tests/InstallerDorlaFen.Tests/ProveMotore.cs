@@ -132,14 +132,17 @@ namespace InstallerDorlaFen.Tests
         }
 
         [Theory]
-        [InlineData("automatica", true, true)]
-        [InlineData("automatica", false, true)]
-        [InlineData("solocortese", false, false)]
-        [InlineData("chiedi", true, false)]
-        public void I_programmi_aperti_si_chiudono_secondo_il_modo(string modo, bool cortese, bool installato)
+        [InlineData("automatica", true, true, true)]
+        [InlineData("automatica", false, true, false)]
+        [InlineData("solocortese", false, false, true)]
+        [InlineData("chiedi", true, false, true)]
+        public void I_programmi_aperti_si_chiudono_secondo_il_modo_e_si_riaprono(string modo, bool cortese, bool installato, bool riapri)
         {
             using (Progetto p = new Progetto())
             {
+                Dictionary<string, object> g = Impostazioni.Leggifilejsonfnz(p.generale);
+                g["chiusuraprogrammi"] = new Dictionary<string, object> { { "riapri", riapri } };
+                Impostazioni.Scrivifilejsonfnz(p.generale, g);
                 string setup = p.Costruiscifnz();
                 SistemaFinto s = new SistemaFinto(Path.Combine(p.radice, "speciali"));
                 s.processi.Add(new InfoProcesso { id = 42, nome = "App", percorso = Path.Combine(Cartellafnz(p), "App.exe") });
@@ -160,6 +163,7 @@ namespace InstallerDorlaFen.Tests
                 }
                 Assert.Equal(!installato, s.vivi.Contains(42));
                 Assert.Contains(43, s.vivi);
+                Assert.Equal(installato && riapri, s.comandi.Contains("avvia " + Path.Combine(Cartellafnz(p), "App.exe")));
             }
         }
 

@@ -254,7 +254,7 @@ namespace InstallerDorlaFen
                 if (!cartellamodificata)
                 {
                     aggiornando = true;
-                    tcartella.Text = Percorsi.Cartelladestinazionefnz(sistema, manifesto, scelte.modo);
+                    tcartella.Text = scelte.cartella = Percorsi.Cartelladestinazionefnz(sistema, manifesto, scelte.modo);
                     aggiornando = false;
                 }
                 Aggiornaesistentifnz();

@@ -75,6 +75,8 @@ namespace InstallerDorlaFen
 
         static void Collegaconsolefnz()
         {
+            // Fuori da Windows il processo scrive gia' sul suo terminale.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) { gloconsolecollegata = true; return; }
             try
             {
                 if (AttachConsole(-1))
