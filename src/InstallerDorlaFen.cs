@@ -106,9 +106,8 @@ public static class RisorseExe {
 
     static Bitmap Caricabitmapfnz(byte[] dati) {
         if (dati.Length < 6 || BitConverter.ToUInt16(dati, 0) != 0 || BitConverter.ToUInt16(dati, 2) != 1) {
-            using (MemoryStream ms = new MemoryStream(dati)) {
-                return new Bitmap(ms);
-            }
+            // GDI+ legge dallo stream finche' la bitmap esiste: non va chiuso.
+            return new Bitmap(new MemoryStream(dati));
         }
         int conteggio = BitConverter.ToUInt16(dati, 4);
         int miglioredimensione = -1;
@@ -125,9 +124,7 @@ public static class RisorseExe {
         byte[] genitore = new byte[migliorelunghezza];
         Array.Copy(dati, migliorevalore, genitore, 0, migliorelunghezza);
         if (genitore.Length > 8 && genitore[0] == 0x89 && genitore[1] == 0x50) {
-            using (MemoryStream m = new MemoryStream(genitore)) {
-                return new Bitmap(m);
-            }
+            return new Bitmap(new MemoryStream(genitore));
         }
         using (MemoryStream m = new MemoryStream(dati))
         using (Icon icona = new Icon(m, new Size(miglioredimensione, miglioredimensione))) {

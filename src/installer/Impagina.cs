@@ -201,14 +201,16 @@ namespace InstallerDorlaFen
             int larghezza = (this.ClientSize.Width - (colonne - 1) * gap) / colonne;
             if (larghezza < 10) larghezza = 10;
             int x = 0;
+            int y = 0, riga = 0;
             int conta = 0;
             foreach (Control c in this.Controls)
             {
                 c.Left = x;
-                c.Top = 0;
+                c.Top = y;
                 c.Width = larghezza;
+                riga = Math.Max(riga, c.Height);
                 conta++;
-                if (conta % colonne == 0) { x = 0; }
+                if (conta % colonne == 0) { x = 0; y = y + riga + gap; riga = 0; }
                 else { x = x + larghezza + gap; }
             }
         }

@@ -89,6 +89,18 @@ namespace InstallerDorlaFen.Tests
         }
 
         [Fact]
+        public void Un_comando_che_scrive_molti_errori_non_blocca_l_installazione()
+        {
+            string uscita = null;
+            int codice = -1;
+            System.Threading.Tasks.Task t = System.Threading.Tasks.Task.Run(() =>
+                codice = new SistemaWindows().Eseguicomandofnz("sh", "-c \"head -c 200000 /dev/zero >&2; echo fatto\"", out uscita));
+            Assert.True(t.Wait(30000));
+            Assert.Equal(0, codice);
+            Assert.StartsWith("fatto", uscita);
+        }
+
+        [Fact]
         public void Un_aggiornamento_conserva_i_file_protetti_e_toglie_quelli_vecchi()
         {
             using (Progetto p = new Progetto())

@@ -315,136 +315,135 @@ namespace InstallerDorlaFen
             string usc = !string.IsNullOrEmpty(o.uscita) ? o.uscita : Path.Combine(progetto, Percorsi.Osfnz(Json.Testofnz(tipo, "cartellaoutput", "compilato")));
             string fileinstaller = Percorsi.Nomesetupfnz(!string.IsNullOrEmpty(o.nomesetup) ? o.nomesetup : Json.Testofnz(tipo, "nomesetup", ""), eseprincipale, nome);
             string setup = Path.Combine(usc, fileinstaller);
-
-            // L'installer e gli esclusi non entrano nel pacchetto.
-            List<string> esclusi = Json.Listatestifnz(c, "escludi");
-            esclusi.Add(Globali.glonomefileinstaller);
-            // Si toglie anche il Setup che si sta creando, confrontando il percorso completo senza distinguere maiuscole/minuscole.
-            List<string> daTogliere = new List<string>();
-            foreach (KeyValuePair<string, VoceFile> coppia in mappa)
-            {
-                if (Percorsi.Corrispondeunofnz(coppia.Key, esclusi) || string.Equals(Path.GetFullPath(coppia.Value.origine), Path.GetFullPath(setup), StringComparison.OrdinalIgnoreCase))
-                {
-                    daTogliere.Add(coppia.Key);
-                }
-            }
-            foreach (string da in daTogliere)
-            {
-                mappa.Remove(da);
-            }
-            // Ogni programma dell'elenco deve essere rimasto nel pacchetto.
-            foreach (object voceex in listaexe)
-            {
-                if (!mappa.ContainsKey(Json.Testofnz(voceex, "file", "")))
-                {
-                    throw new ErroreStrumento(1, "Il programma '" + Json.Testofnz(voceex, "file", "") + "' e' stato escluso dal pacchetto: controlla 'escludi'.");
-                }
-            }
-
-            // ----- Voci di menu contestuale -----
-            List<object> htmlext = new List<object>();
-            foreach (object v in Json.Listafnz(tipo, "menucontestuale"))
-            {
-                string testo = Json.Testofnz(v, "testo", "").Trim();
-                if (testo.Length == 0)
-                {
-                    throw new ErroreStrumento(1, "Una voce di 'menucontestuale' non ha il campo 'testo'.");
-                }
-                string ex = Percorsi.Normalizzafnz(Json.Testofnz(v, "exe", listaexe.Count > 0 ? Json.Testofnz(listaexe[0], "file", "") : ""));
-                if (!mappa.ContainsKey(ex))
-                {
-                    throw new ErroreStrumento(1, "La voce '" + testo + "' di 'menucontestuale' indica un programma non presente nel pacchetto: " + ex);
-                }
-                string tv = Json.Testofnz(v, "tipo", "entrambi");
-                Validavalorefnz("menucontestuale.tipo", tv, "file", "cartelle", "entrambi");
-                Dictionary<string, object> rigov = Json.Nuovooggettofnz();
-                rigov["testo"] = testo;
-                rigov["exe"] = ex;
-                rigov["tipo"] = tv;
-                rigov["parametri"] = Json.Testofnz(v, "parametri", Globali.gloparametrimenucontestuale);
-                htmlext.Add(rigov);
-            }
-
-            // ----- Assemblaggio del manifest -----
-            List<VoceFile> elenco = new List<VoceFile>(mappa.Values);
-            elenco.Sort(delegate(VoceFile x, VoceFile y) { return string.CompareOrdinal(x.relativo, y.relativo); });
-            long totale = 0;
-            foreach (VoceFile v in elenco)
-            {
-                totale += v.dimensione;
-            }
-            scrivi("File nel pacchetto: " + elenco.Count + " (" + (totale / 1024) + " KB)");
-
-            Dictionary<string, object> manifest = Json.Nuovooggettofnz();
-            manifest["schema"] = 1L;
-            manifest["strumentoversione"] = Globali.gloversionestrumento;
-            manifest["nome"] = nome;
-            manifest["nomevisualizzato"] = nomevisualizzato;
-            manifest["versione"] = versione;
-            manifest["editore"] = editore;
-            manifest["sito"] = Json.Testofnz(tipo, "sito", "");
-            manifest["descrizione"] = Json.Testofnz(tipo, "descrizione", Json.Testofnz(app, "descrizione", ""));
-            manifest["identificativo"] = identificativo;
-            manifest["sottocartella"] = sottocartella;
-            manifest["gruppomenu"] = Json.Testofnz(tipo, "gruppomenu", "");
-            manifest["iconacollegamenti"] = iconarel;
-            manifest["idinnoprecedente"] = Json.Testofnz(tipo, "idinnoprecedente", "");
-            manifest["posizioniprecedenti"] = Json.Listatestifnz(tipo, "posizioniprecedenti");
-            manifest["exe"] = (object)listaexe;
-            manifest["processidachiudere"] = Json.Listatestifnz(tipo, "processidachiudere");
-            List<object> ns = new List<object>();
-            foreach (string v in Json.Listatestifnz(c, "nonsovrascrivere"))
-            {
-                ns.Add(Percorsi.Normalizzafnz(v));
-            }
-            manifest["nonsovrascrivere"] = ns;
-            manifest["modoinstallazione"] = Json.Testofnz(c, "modoinstallazione", "scelta");
-            manifest["modopredefinito"] = Json.Testofnz(c, "modopredefinito", "utente");
-            manifest["cartellabaseutente"] = Json.Testofnz(c, "cartellabaseutente", "");
-            manifest["cartellabasetutti"] = Json.Testofnz(c, "cartellabasetutti", "");
-            manifest["chiusuraprogrammi"] = Json.Oggettofnz(c, "chiusuraprogrammi");
-            manifest["migrazione"] = Json.Testofnz(c, "migrazione", "chiedi");
-            manifest["avvioautomatico"] = Json.Oggettofnz(c, "avvioautomatico");
-            manifest["firewall"] = Json.Listafnz(tipo, "firewall");
-            manifest["menucontestuale"] = (object)htmlext;
-            manifest["scorciatoiadisinstalla"] = Json.Boolfnz(c, "scorciatoiadisinstalla", false);
-            manifest["epuradorlafen"] = epura;
-            manifest["logattivo"] = Json.Boolfnz(c, "logattivo", false);
-            manifest["numerofile"] = (long)elenco.Count;
-            manifest["dimensionetotale"] = totale;
-
-            string lic = Json.Testofnz(tipo, "licenza", "");
-            if (lic.Length > 0)
-            {
-                string filelic = Path.Combine(progetto, Percorsi.Osfnz(lic));
-                if (!File.Exists(filelic))
-                {
-                    throw new ErroreStrumento(1, "File di licenza non trovato: " + lic);
-                }
-                manifest["licenzatesto"] = File.ReadAllText(filelic, Encoding.UTF8);
-            }
-            string lg = Json.Testofnz(tipo, "logo", "");
-            if (lg.Length > 0)
-            {
-                string filelogo = Path.Combine(progetto, Percorsi.Osfnz(lg));
-                if (!File.Exists(filelogo))
-                {
-                    throw new ErroreStrumento(1, "File del logo non trovato: " + lg);
-                }
-                if (new FileInfo(filelogo).Length > Globali.glodimensionemassimalogo)
-                {
-                    throw new ErroreStrumento(1, "Il logo e' troppo grande (massimo 1 MB): " + lg);
-                }
-                manifest["logo"] = Convert.ToBase64String(File.ReadAllBytes(filelogo));
-            }
-
-            // ----- Creazione del pacchetto e dello stub -----
-            Directory.CreateDirectory(usc);
             string temp = Path.GetTempPath();
             string zipTemp = Path.Combine(temp, "nsi_" + Guid.NewGuid().ToString("N") + ".zip");
             string stubTemp = Path.Combine(temp, "nsi_" + Guid.NewGuid().ToString("N") + ".exe");
             try
             {
+                // L'installer e gli esclusi non entrano nel pacchetto.
+                List<string> esclusi = Json.Listatestifnz(c, "escludi");
+                esclusi.Add(Globali.glonomefileinstaller);
+                // Si toglie anche il Setup che si sta creando, confrontando il percorso completo senza distinguere maiuscole/minuscole.
+                List<string> daTogliere = new List<string>();
+                foreach (KeyValuePair<string, VoceFile> coppia in mappa)
+                {
+                    if (Percorsi.Corrispondeunofnz(coppia.Key, esclusi) || string.Equals(Path.GetFullPath(coppia.Value.origine), Path.GetFullPath(setup), StringComparison.OrdinalIgnoreCase))
+                    {
+                        daTogliere.Add(coppia.Key);
+                    }
+                }
+                foreach (string da in daTogliere)
+                {
+                    mappa.Remove(da);
+                }
+                // Ogni programma dell'elenco deve essere rimasto nel pacchetto.
+                foreach (object voceex in listaexe)
+                {
+                    if (!mappa.ContainsKey(Json.Testofnz(voceex, "file", "")))
+                    {
+                        throw new ErroreStrumento(1, "Il programma '" + Json.Testofnz(voceex, "file", "") + "' e' stato escluso dal pacchetto: controlla 'escludi'.");
+                    }
+                }
+
+                // ----- Voci di menu contestuale -----
+                List<object> htmlext = new List<object>();
+                foreach (object v in Json.Listafnz(tipo, "menucontestuale"))
+                {
+                    string testo = Json.Testofnz(v, "testo", "").Trim();
+                    if (testo.Length == 0)
+                    {
+                        throw new ErroreStrumento(1, "Una voce di 'menucontestuale' non ha il campo 'testo'.");
+                    }
+                    string ex = Percorsi.Normalizzafnz(Json.Testofnz(v, "exe", listaexe.Count > 0 ? Json.Testofnz(listaexe[0], "file", "") : ""));
+                    if (!mappa.ContainsKey(ex))
+                    {
+                        throw new ErroreStrumento(1, "La voce '" + testo + "' di 'menucontestuale' indica un programma non presente nel pacchetto: " + ex);
+                    }
+                    string tv = Json.Testofnz(v, "tipo", "entrambi");
+                    Validavalorefnz("menucontestuale.tipo", tv, "file", "cartelle", "entrambi");
+                    Dictionary<string, object> rigov = Json.Nuovooggettofnz();
+                    rigov["testo"] = testo;
+                    rigov["exe"] = ex;
+                    rigov["tipo"] = tv;
+                    rigov["parametri"] = Json.Testofnz(v, "parametri", Globali.gloparametrimenucontestuale);
+                    htmlext.Add(rigov);
+                }
+
+                // ----- Assemblaggio del manifest -----
+                List<VoceFile> elenco = new List<VoceFile>(mappa.Values);
+                elenco.Sort(delegate(VoceFile x, VoceFile y) { return string.CompareOrdinal(x.relativo, y.relativo); });
+                long totale = 0;
+                foreach (VoceFile v in elenco)
+                {
+                    totale += v.dimensione;
+                }
+                scrivi("File nel pacchetto: " + elenco.Count + " (" + (totale / 1024) + " KB)");
+
+                Dictionary<string, object> manifest = Json.Nuovooggettofnz();
+                manifest["schema"] = 1L;
+                manifest["strumentoversione"] = Globali.gloversionestrumento;
+                manifest["nome"] = nome;
+                manifest["nomevisualizzato"] = nomevisualizzato;
+                manifest["versione"] = versione;
+                manifest["editore"] = editore;
+                manifest["sito"] = Json.Testofnz(tipo, "sito", "");
+                manifest["descrizione"] = Json.Testofnz(tipo, "descrizione", Json.Testofnz(app, "descrizione", ""));
+                manifest["identificativo"] = identificativo;
+                manifest["sottocartella"] = sottocartella;
+                manifest["gruppomenu"] = Json.Testofnz(tipo, "gruppomenu", "");
+                manifest["iconacollegamenti"] = iconarel;
+                manifest["idinnoprecedente"] = Json.Testofnz(tipo, "idinnoprecedente", "");
+                manifest["posizioniprecedenti"] = Json.Listatestifnz(tipo, "posizioniprecedenti");
+                manifest["exe"] = (object)listaexe;
+                manifest["processidachiudere"] = Json.Listatestifnz(tipo, "processidachiudere");
+                List<object> ns = new List<object>();
+                foreach (string v in Json.Listatestifnz(c, "nonsovrascrivere"))
+                {
+                    ns.Add(Percorsi.Normalizzafnz(v));
+                }
+                manifest["nonsovrascrivere"] = ns;
+                manifest["modoinstallazione"] = Json.Testofnz(c, "modoinstallazione", "scelta");
+                manifest["modopredefinito"] = Json.Testofnz(c, "modopredefinito", "utente");
+                manifest["cartellabaseutente"] = Json.Testofnz(c, "cartellabaseutente", "");
+                manifest["cartellabasetutti"] = Json.Testofnz(c, "cartellabasetutti", "");
+                manifest["chiusuraprogrammi"] = Json.Oggettofnz(c, "chiusuraprogrammi");
+                manifest["migrazione"] = Json.Testofnz(c, "migrazione", "chiedi");
+                manifest["avvioautomatico"] = Json.Oggettofnz(c, "avvioautomatico");
+                manifest["firewall"] = Json.Listafnz(tipo, "firewall");
+                manifest["menucontestuale"] = (object)htmlext;
+                manifest["scorciatoiadisinstalla"] = Json.Boolfnz(c, "scorciatoiadisinstalla", false);
+                manifest["epuradorlafen"] = epura;
+                manifest["logattivo"] = Json.Boolfnz(c, "logattivo", false);
+                manifest["numerofile"] = (long)elenco.Count;
+                manifest["dimensionetotale"] = totale;
+
+                string lic = Json.Testofnz(tipo, "licenza", "");
+                if (lic.Length > 0)
+                {
+                    string filelic = Path.Combine(progetto, Percorsi.Osfnz(lic));
+                    if (!File.Exists(filelic))
+                    {
+                        throw new ErroreStrumento(1, "File di licenza non trovato: " + lic);
+                    }
+                    manifest["licenzatesto"] = File.ReadAllText(filelic, Encoding.UTF8);
+                }
+                string lg = Json.Testofnz(tipo, "logo", "");
+                if (lg.Length > 0)
+                {
+                    string filelogo = Path.Combine(progetto, Percorsi.Osfnz(lg));
+                    if (!File.Exists(filelogo))
+                    {
+                        throw new ErroreStrumento(1, "File del logo non trovato: " + lg);
+                    }
+                    if (new FileInfo(filelogo).Length > Globali.glodimensionemassimalogo)
+                    {
+                        throw new ErroreStrumento(1, "Il logo e' troppo grande (massimo 1 MB): " + lg);
+                    }
+                    manifest["logo"] = Convert.ToBase64String(File.ReadAllBytes(filelogo));
+                }
+
+                // ----- Creazione del pacchetto e dello stub -----
+                Directory.CreateDirectory(usc);
                 scrivi("Compressione dei file...");
                 Pacchetto.Creazipfnz(zipTemp, elenco, null);
 

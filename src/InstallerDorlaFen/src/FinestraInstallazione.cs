@@ -44,7 +44,7 @@ namespace InstallerDorlaFen
         private string nomevis;
         private bool inelaborazione = false;
 
-        public int codiceuscita;
+        public int codiceuscita = 2;
 
         // costruisce la finestra; iniziali != null è la continuazione dopo l'elevazione
         public FinestraInstallazione(ISistema sistema, Dictionary<string, object> manifesto,

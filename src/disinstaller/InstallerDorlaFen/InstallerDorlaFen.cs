@@ -223,7 +223,9 @@ namespace InstallerDorlaFen
             psi.RedirectStandardError = true;
             using (Process p = Process.Start(psi))
             {
-                string testo = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                // Gli errori si leggono a parte: se il loro buffer si riempie il programma non finisce l'uscita.
+                System.Threading.Tasks.Task<string> errori = p.StandardError.ReadToEndAsync();
+                string testo = p.StandardOutput.ReadToEnd() + errori.Result;
                 p.WaitForExit();
                 uscita = testo;
                 return p.ExitCode;

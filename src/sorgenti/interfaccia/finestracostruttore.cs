@@ -377,7 +377,7 @@ public class FinestraCostruttore : Form
             if (File.Exists(vfile))
             {
                 Dictionary<string, object> app = Impostazioni.Leggifilejsonfnz(vfile);
-                lversioneapp.Text = "Da app.json: " + Json.Testofnz(app, "nome", "-");
+                lversioneapp.Text = "Da app.json: " + Json.Testofnz(app, "versione", "-");
             }
             else
             {

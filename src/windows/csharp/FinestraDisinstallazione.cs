@@ -23,7 +23,7 @@ namespace InstallerDorlaFen
         TextBox tesito;
 
         bool inelaborazione;
-        public int codiceuscita;
+        public int codiceuscita = 2;
         public bool rimuovidatiiniziale;
 
         Label Testofnz(String t, int altezza, bool nota, float dim, bool bold)
