@@ -89,13 +89,13 @@ namespace InstallerDorlaFen.Tests
         }
 
         [Fact]
-        public void Un_comando_che_scrive_molti_errori_non_blocca_l_installazione()
+        public async System.Threading.Tasks.Task Un_comando_che_scrive_molti_errori_non_blocca_l_installazione()
         {
             string uscita = null;
             int codice = -1;
             System.Threading.Tasks.Task t = System.Threading.Tasks.Task.Run(() =>
                 codice = new SistemaWindows().Eseguicomandofnz("sh", "-c \"head -c 200000 /dev/zero >&2; echo fatto\"", out uscita));
-            Assert.True(t.Wait(30000));
+            Assert.Same(t, await System.Threading.Tasks.Task.WhenAny(t, System.Threading.Tasks.Task.Delay(30000)));
             Assert.Equal(0, codice);
             Assert.StartsWith("fatto", uscita);
         }
