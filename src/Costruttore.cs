@@ -185,7 +185,7 @@ namespace InstallerDorlaFen
             {
                 scrivi("File " + Globali.glonomefileinstaller + " non trovato: uso solo app.json e le impostazioni generali.");
             }
-            Dictionary<string, object> c = Impostazioni.Unisicfnz(comuni, tipo);
+            Dictionary<string, object> c = Impostazioni.Uniscifnz(comuni, tipo);
 
             // app.json fornisce nome, versione, descrizione e nome del programma principale.
             Dictionary<string, object> app = Json.Nuovooggettofnz();

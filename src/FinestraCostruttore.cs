@@ -533,7 +533,7 @@ public class FinestraCostruttore : Form
 
     private Dictionary<string, object> Raccoglifnz()
     {
-        Dictionary<string, object> esito = Impostazioni.Unisicfnz(originale, null);
+        Dictionary<string, object> esito = Impostazioni.Uniscifnz(originale, null);
         Applicaexefnz();
         Impostafnz(esito, "nome", tnome.Text.Trim());
         Impostafnz(esito, "editore", teditore.Text.Trim());

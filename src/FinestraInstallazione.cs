@@ -440,7 +440,7 @@ namespace InstallerDorlaFen
                 if (!Validadestinazionefnz()) return;
                 Raccoglidestinazionefnz();
             }
-            if (n == "opzioni") Raccoglioopzionifnz();
+            if (n == "opzioni") Raccogliopzionifnz();
             if (n == "riepilogo") { Avviainstallazionefnz(); return; }
             if (n == "fine") { Close(); return; }
             Mostrapaginafnz(indice + 1);
@@ -478,7 +478,7 @@ namespace InstallerDorlaFen
             scelte.migra = (modomigra == "automatica") || (modomigra != "mai" && (cmigra.Visible ? cmigra.Checked : true));
         }
 
-        private void Raccoglioopzionifnz()
+        private void Raccogliopzionifnz()
         {
             for (int i = 0; i < cmenu.Count; i++)
             {
@@ -581,7 +581,7 @@ namespace InstallerDorlaFen
                     if (!Pacchetto.Verificaintegritafnz(percorsosetup, dati))
                         throw new ErroreStrumento(3, "Il file di installazione è danneggiato o incompleto. Scaricalo di nuovo.");
                     byte[] fileeseguibiledipulito = Pacchetto.Leggistubpulitofnz(percorsosetup);
-                    risultato = motore.Installafnz(scelte, () => Pacchetto.Apriziipfnz(percorsosetup, dati), fileeseguibiledipulito);
+                    risultato = motore.Installafnz(scelte, () => Pacchetto.Aprizipfnz(percorsosetup, dati), fileeseguibiledipulito);
                 }
                 catch (ErroreStrumento ex) { errore = ex; }
                 catch (Exception ex) { inatteso = ex; }

@@ -31,7 +31,7 @@ namespace InstallerDorlaFen
             return p;
         }
 
-        public static Dictionary<string, object> Unisicfnz(Dictionary<string, object> baseval, Dictionary<string, object> sopra)
+        public static Dictionary<string, object> Uniscifnz(Dictionary<string, object> baseval, Dictionary<string, object> sopra)
         {
             var ris = Json.Nuovooggettofnz();
             foreach (var kv in baseval) ris[kv.Key] = kv.Value;
@@ -39,7 +39,7 @@ namespace InstallerDorlaFen
             foreach (var kv in sopra)
             {
                 if (kv.Value is Dictionary<string, object> sotto && ris.ContainsKey(kv.Key) && ris[kv.Key] is Dictionary<string, object> baseSotto)
-                    ris[kv.Key] = Unisicfnz(baseSotto, sotto);
+                    ris[kv.Key] = Uniscifnz(baseSotto, sotto);
                 else
                     ris[kv.Key] = kv.Value;
             }
@@ -99,7 +99,7 @@ namespace InstallerDorlaFen
             string cfgfile = !string.IsNullOrEmpty(percorsocfg) ? percorsocfg
                 : Path.Combine(Path.Combine(cartellastrumento, "cfg"), Globali.glonomefilecfggenerale);
             if (File.Exists(cfgfile))
-                cfg = Unisicfnz(cfg, Leggifilejsonfnz(cfgfile));
+                cfg = Uniscifnz(cfg, Leggifilejsonfnz(cfgfile));
             Globali.glologattivo = Json.Boolfnz(cfg, "logattivo", false);
             return cfg;
         }

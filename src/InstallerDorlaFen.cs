@@ -529,7 +529,7 @@ public static class FinestraImpostazioni {
                     Messaggio.Mostrafnz(f, "Impostazioni", "Le due cartelle di installazione non possono essere vuote.", "avviso", new string[] { "OK" });
                     return;
                 }
-                Dictionary<string, object> nuove = Impostazioni.Unisicfnz(generale, null);
+                Dictionary<string, object> nuove = Impostazioni.Uniscifnz(generale, null);
                 nuove["cartellabaseutente"] = tutente.Text.Trim();
                 nuove["cartellabasetutti"] = ttutti.Text.Trim();
                 nuove["modoinstallazione"] = cmodo.SelectedItem.ToString();

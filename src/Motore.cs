@@ -266,11 +266,11 @@ namespace InstallerDorlaFen
         // ------------------------------------------------------------------
 
         /// <summary>Installa (o migra) eseguendo nell'ordine le fasi del manifesto.</summary>
-        public RisultatoOperazione Installafnz(Scelte sc, Func<Stream> apriziip, byte[] stubdisinstalla)
+        public RisultatoOperazione Installafnz(Scelte sc, Func<Stream> aprizip, byte[] stubdisinstalla)
         {
             try
             {
-                return Installainternafnz(sc, apriziip, stubdisinstalla);
+                return Installainternafnz(sc, aprizip, stubdisinstalla);
             }
             catch (UnauthorizedAccessException e)
             {
@@ -282,7 +282,7 @@ namespace InstallerDorlaFen
             }
         }
 
-        private RisultatoOperazione Installainternafnz(Scelte sc, Func<Stream> apriziip, byte[] stubdisinstalla)
+        private RisultatoOperazione Installainternafnz(Scelte sc, Func<Stream> aprizip, byte[] stubdisinstalla)
         {
             RisultatoOperazione ris = new RisultatoOperazione();
             string nomeapp = Nomevisualizzatofnz();
@@ -348,7 +348,7 @@ namespace InstallerDorlaFen
                 delegate(string m) { progresso(6, m); }, nonchiudibili);
             if (!ok)
             {
-                Registro.Scrivifnz("Motore", "chiusura programmi", "WARN", "ancora aperti dopo la chiusura: " + Chiusura.Descriviviviifnz(sistema, processizavorra) + " -> codice 5");
+                Registro.Scrivifnz("Motore", "chiusura programmi", "WARN", "ancora aperti dopo la chiusura: " + Chiusura.Descrivivivifnz(sistema, processizavorra) + " -> codice 5");
                 throw new ErroreStrumento(5,
                     "Alcuni programmi sono ancora aperti e non e' stato possibile chiuderli. Chiudili e riprova.");
             }
@@ -405,7 +405,7 @@ namespace InstallerDorlaFen
             // ------------------------- Estrazione
             progresso(15, "Estrazione dei file...");
             List<string> filescritti = new List<string>();
-            using (Stream flusso = apriziip())
+            using (Stream flusso = aprizip())
             using (ZipArchive zip = new ZipArchive(flusso, ZipArchiveMode.Read))
             {
                 long totale = 0;

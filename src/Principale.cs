@@ -243,7 +243,7 @@ namespace InstallerDorlaFen
             if (scelte.modo == "tutti" && !sistema.Eamministratorefnz()) throw new ErroreStrumento(4, "Per installare per tutti gli utenti avvia il setup come amministratore.");
             if (!Pacchetto.Verificaintegritafnz(exe, pacchetto)) throw new ErroreStrumento(3, "Il file di installazione è danneggiato o incompleto.");
             Motore mi = new Motore(sistema, manifesto, (p, t) => Diconsolefnz("[" + p.ToString().PadLeft(3) + "%] " + t), null);
-            RisultatoOperazione r = mi.Installafnz(scelte, () => Pacchetto.Apriziipfnz(exe, pacchetto), Pacchetto.Leggistubpulitofnz(exe));
+            RisultatoOperazione r = mi.Installafnz(scelte, () => Pacchetto.Aprizipfnz(exe, pacchetto), Pacchetto.Leggistubpulitofnz(exe));
             foreach (string avviso in r.avvisi) Diconsolefnz("Avviso: " + avviso);
             return 0;
         }
@@ -383,7 +383,7 @@ namespace InstallerDorlaFen
             OpzioniChiusura oc = OpzioniChiusura.Dalmanifestofnz(dati, "");
             if (!Chiusura.Chiudifnz(sistema, trovati, oc, chiedichiusura, delegate (string m) { progresso(8, m); }, new List<string>()))
             {
-                Registro.Scrivifnz("Disinstalla", "chiusura programmi", "WARN", "ancora aperti: " + Chiusura.Descriviviviifnz(sistema, trovati) + " -> codice 5");
+                Registro.Scrivifnz("Disinstalla", "chiusura programmi", "WARN", "ancora aperti: " + Chiusura.Descrivivivifnz(sistema, trovati) + " -> codice 5");
                 throw new ErroreStrumento(5, "Alcuni programmi sono ancora aperti e non e' stato possibile chiuderli. Chiudili e riprova.");
             }
 

@@ -372,7 +372,7 @@ namespace InstallerDorlaFen
         }
 
         // Soltanto i processi ancora vivi, per scrivere nel registro com'è davvero andata.
-        public static string Descriviviviifnz(ISistema sistema, List<InfoProcesso> lista)
+        public static string Descrivivivifnz(ISistema sistema, List<InfoProcesso> lista)
         {
             List<InfoProcesso> vivi = new List<InfoProcesso>();
             if (lista != null)
@@ -424,13 +424,13 @@ namespace InstallerDorlaFen
             if (o.modo == "solocortese")
             {
                 Registro.Scrivifnz("Chiusura", "attesa chiusura gentile", "WARN",
-                    "modo solocortese, ancora vivi: " + Descriviviviifnz(sistema, lista));
+                    "modo solocortese, ancora vivi: " + Descrivivivifnz(sistema, lista));
                 return false;
             }
 
             // Scaduta l'attesa: si forza la chiusura di chi è ancora vivo.
             Registro.Scrivifnz("Chiusura", "attesa chiusura gentile", "WARN",
-                "scaduta, passo alla chiusura forzata; ancora vivi: " + Descriviviviifnz(sistema, lista));
+                "scaduta, passo alla chiusura forzata; ancora vivi: " + Descrivivivifnz(sistema, lista));
             foreach (InfoProcesso p in lista)
             {
                 if (sistema.Processovivofnz(p.id))
@@ -442,7 +442,7 @@ namespace InstallerDorlaFen
             }
             bool ok = Attendichiusurafnz(sistema, lista, 5);
             Registro.Scrivifnz("Chiusura", "esito finale", ok ? "OK" : "ERRORE",
-                ok ? "tutti chiusi" : "ancora vivi: " + Descriviviviifnz(sistema, lista));
+                ok ? "tutti chiusi" : "ancora vivi: " + Descrivivivifnz(sistema, lista));
             return ok;
         }
     }

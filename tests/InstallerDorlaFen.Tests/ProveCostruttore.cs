@@ -10,7 +10,7 @@ namespace InstallerDorlaFen.Tests
     {
         static List<string> Vocizipfnz(string setup, DatiPacchetto d)
         {
-            using (ZipArchive z = new ZipArchive(Pacchetto.Apriziipfnz(setup, d), ZipArchiveMode.Read))
+            using (ZipArchive z = new ZipArchive(Pacchetto.Aprizipfnz(setup, d), ZipArchiveMode.Read))
                 return z.Entries.Select(e => e.FullName).OrderBy(n => n, System.StringComparer.Ordinal).ToList();
         }
 

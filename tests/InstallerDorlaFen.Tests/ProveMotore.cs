@@ -17,7 +17,7 @@ namespace InstallerDorlaFen.Tests
             Scelte sc = Scelte.Predefinitefnz(s, m);
             sc.chiusuramodo = modochiusura;
             sc.avviadopo = false;
-            return new Motore(s, m, null, delegate { return false; }).Installafnz(sc, () => Pacchetto.Apriziipfnz(setup, d), Pacchetto.Leggistubpulitofnz(setup));
+            return new Motore(s, m, null, delegate { return false; }).Installafnz(sc, () => Pacchetto.Aprizipfnz(setup, d), Pacchetto.Leggistubpulitofnz(setup));
         }
 
         static string Cartellafnz(Progetto p) { return Path.Combine(p.radice, "programmi", "App_DorlaFen"); }
@@ -189,7 +189,7 @@ namespace InstallerDorlaFen.Tests
                 Dictionary<string, object> m = (Dictionary<string, object>)Json.Leggifnz(d.manifestotesto);
                 Scelte sc = Scelte.Predefinitefnz(new SistemaFinto(p.radice), m);
                 sc.cartella = "relativa/App";
-                ErroreStrumento e = Assert.Throws<ErroreStrumento>(() => new Motore(new SistemaFinto(p.radice), m, null, null).Installafnz(sc, () => Pacchetto.Apriziipfnz(setup, d), null));
+                ErroreStrumento e = Assert.Throws<ErroreStrumento>(() => new Motore(new SistemaFinto(p.radice), m, null, null).Installafnz(sc, () => Pacchetto.Aprizipfnz(setup, d), null));
                 Assert.Equal(1, e.codice);
             }
         }
