@@ -177,22 +177,22 @@ namespace InstallerDorlaFen
             bool logattivo = Globali.glologattivo;
             Dictionary<string, object> comuni = Impostazioni.Caricafnz(Globali.glocartellastrumento, o.cfg);
             Globali.glologattivo |= logattivo;
-            string filetipo = string.IsNullOrEmpty(o.fileinstaller)
+            string fileinstaller = string.IsNullOrEmpty(o.fileinstaller)
                 ? Path.Combine(progetto, Globali.glonomefileinstaller)
                 : o.fileinstaller;
-            Dictionary<string, object> tipo = File.Exists(filetipo) ? Impostazioni.Leggifilejsonfnz(filetipo) : Json.Nuovooggettofnz();
-            if (!File.Exists(filetipo))
+            Dictionary<string, object> installer = File.Exists(fileinstaller) ? Impostazioni.Leggifilejsonfnz(fileinstaller) : Json.Nuovooggettofnz();
+            if (!File.Exists(fileinstaller))
             {
                 scrivi("File " + Globali.glonomefileinstaller + " non trovato: uso solo app.json e le impostazioni generali.");
             }
-            Dictionary<string, object> c = Impostazioni.Uniscifnz(comuni, tipo);
+            Dictionary<string, object> c = Impostazioni.Uniscifnz(comuni, installer);
 
             // app.json fornisce nome, versione, descrizione e nome del programma principale.
             Dictionary<string, object> app = Json.Nuovooggettofnz();
-            string filesessioni = Path.Combine(progetto, Globali.glonomefileappjson);
-            if (File.Exists(filesessioni))
+            string fileapp = Path.Combine(progetto, Globali.glonomefileappjson);
+            if (File.Exists(fileapp))
             {
-                app = Impostazioni.Leggifilejsonfnz(filesessioni);
+                app = Impostazioni.Leggifilejsonfnz(fileapp);
             }
             string eseprincipale = Json.Testofnz(app, "nomeartefatto", "");
             foreach (object cons in Json.Listafnz(app, "consegne"))
@@ -204,17 +204,17 @@ namespace InstallerDorlaFen
                 }
             }
 
-            string nome = Json.Testofnz(tipo, "nome", Json.Testofnz(app, "nome", Path.GetFileName(progetto.TrimEnd('\\', '/'))));
-            string versione = Json.Testofnz(tipo, "versione", Json.Testofnz(app, "versione", ""));
+            string nome = Json.Testofnz(installer, "nome", Json.Testofnz(app, "nome", Path.GetFileName(progetto.TrimEnd('\\', '/'))));
+            string versione = Json.Testofnz(installer, "versione", Json.Testofnz(app, "versione", ""));
             if (versione.Length == 0)
             {
                 throw new ErroreStrumento(1, "Versione non indicata: scrivila in installer.json o in app.json (campo 'versione').");
             }
-            string editore = Json.Testofnz(tipo, "editore", "");
+            string editore = Json.Testofnz(installer, "editore", "");
             bool epura = Json.Boolfnz(c, "epuradorlafen", true);
-            string nomevisualizzato = Json.Testofnz(tipo, "nomevisualizzato", Percorsi.Nomeepuratofnz(nome, epura));
-            string identificativo = Json.Testofnz(tipo, "identificativo", Percorsi.Creaidentificativofnz(nome));
-            string sottocartella = Json.Testofnz(tipo, "sottocartella", Percorsi.Sanificanomefnz(nome, identificativo));
+            string nomevisualizzato = Json.Testofnz(installer, "nomevisualizzato", Percorsi.Nomeepuratofnz(nome, epura));
+            string identificativo = Json.Testofnz(installer, "identificativo", Percorsi.Creaidentificativofnz(nome));
+            string sottocartella = Json.Testofnz(installer, "sottocartella", Percorsi.Sanificanomefnz(nome, identificativo));
             Validavalorefnz("modoinstallazione", Json.Testofnz(c, "modoinstallazione", "scelta"), "scelta", "utente", "tutti");
             Validavalorefnz("modopredefinito", Json.Testofnz(c, "modopredefinito", "utente"), "utente", "tutti");
             Validavalorefnz("migrazione", Json.Testofnz(c, "migrazione", "chiedi"), "chiedi", "automatica", "mai");
@@ -222,7 +222,7 @@ namespace InstallerDorlaFen
             Validavalorefnz("avvioautomatico.modo", Json.Testofnz(Json.Oggettofnz(c, "avvioautomatico"), "modo", "chiave"), "chiave", "task");
 
             // ----- Elenco dei programmi consegnati, preso da installer.json -----
-            List<object> exe = Json.Listafnz(tipo, "exe");
+            List<object> exe = Json.Listafnz(installer, "exe");
             if (exe.Count == 0)
             {
                 throw new ErroreStrumento(1, "Nell'installer non e' indicato nessun programma: compila il campo 'exe' di " + Globali.glonomefileinstaller + ".");
@@ -262,7 +262,7 @@ namespace InstallerDorlaFen
             }
 
             // ----- File da includere automaticamente: cfg, media e app.json se ci sono -----
-            if (Json.Boolfnz(tipo, "contenutopredefinito", true))
+            if (Json.Boolfnz(installer, "contenutopredefinito", true))
             {
                 foreach (string a in new string[] { "cfg", "media", "app.json" })
                 {
@@ -273,13 +273,13 @@ namespace InstallerDorlaFen
                     }
                 }
             }
-            foreach (object v in Json.Listafnz(tipo, "includi"))
+            foreach (object v in Json.Listafnz(installer, "includi"))
             {
                 Aggiungiincludifnz(progetto, v, mappa, scrivi);
             }
 
             // Icona usata per i collegamenti creati dall'installer (può essere in formato png).
-            string iconasorgente = Json.Testofnz(tipo, "icona", "");
+            string iconasorgente = Json.Testofnz(installer, "icona", "");
             if (iconasorgente.Length == 0)
             {
                 if (File.Exists(Path.Combine(progetto, "media\\icon.png")))
@@ -312,9 +312,9 @@ namespace InstallerDorlaFen
             }
 
             // ----- Cartella e manifest -----
-            string usc = !string.IsNullOrEmpty(o.uscita) ? o.uscita : Path.Combine(progetto, Percorsi.Osfnz(Json.Testofnz(tipo, "cartellaoutput", "compilato")));
-            string fileinstaller = Percorsi.Nomesetupfnz(!string.IsNullOrEmpty(o.nomesetup) ? o.nomesetup : Json.Testofnz(tipo, "nomesetup", ""), eseprincipale, nome);
-            string setup = Path.Combine(usc, fileinstaller);
+            string usc = !string.IsNullOrEmpty(o.uscita) ? o.uscita : Path.Combine(progetto, Percorsi.Osfnz(Json.Testofnz(installer, "cartellaoutput", "compilato")));
+            string nomefilesetup = Percorsi.Nomesetupfnz(!string.IsNullOrEmpty(o.nomesetup) ? o.nomesetup : Json.Testofnz(installer, "nomesetup", ""), eseprincipale, nome);
+            string setup = Path.Combine(usc, nomefilesetup);
             string temp = Path.GetTempPath();
             string zipTemp = Path.Combine(temp, "nsi_" + Guid.NewGuid().ToString("N") + ".zip");
             string stubTemp = Path.Combine(temp, "nsi_" + Guid.NewGuid().ToString("N") + ".exe");
@@ -346,8 +346,8 @@ namespace InstallerDorlaFen
                 }
 
                 // ----- Voci di menu contestuale -----
-                List<object> htmlext = new List<object>();
-                foreach (object v in Json.Listafnz(tipo, "menucontestuale"))
+                List<object> vocimenu = new List<object>();
+                foreach (object v in Json.Listafnz(installer, "menucontestuale"))
                 {
                     string testo = Json.Testofnz(v, "testo", "").Trim();
                     if (testo.Length == 0)
@@ -366,7 +366,7 @@ namespace InstallerDorlaFen
                     rigov["exe"] = ex;
                     rigov["tipo"] = tv;
                     rigov["parametri"] = Json.Testofnz(v, "parametri", Globali.gloparametrimenucontestuale);
-                    htmlext.Add(rigov);
+                    vocimenu.Add(rigov);
                 }
 
                 // ----- Assemblaggio del manifest -----
@@ -386,16 +386,16 @@ namespace InstallerDorlaFen
                 manifest["nomevisualizzato"] = nomevisualizzato;
                 manifest["versione"] = versione;
                 manifest["editore"] = editore;
-                manifest["sito"] = Json.Testofnz(tipo, "sito", "");
-                manifest["descrizione"] = Json.Testofnz(tipo, "descrizione", Json.Testofnz(app, "descrizione", ""));
+                manifest["sito"] = Json.Testofnz(installer, "sito", "");
+                manifest["descrizione"] = Json.Testofnz(installer, "descrizione", Json.Testofnz(app, "descrizione", ""));
                 manifest["identificativo"] = identificativo;
                 manifest["sottocartella"] = sottocartella;
-                manifest["gruppomenu"] = Json.Testofnz(tipo, "gruppomenu", "");
+                manifest["gruppomenu"] = Json.Testofnz(installer, "gruppomenu", "");
                 manifest["iconacollegamenti"] = iconarel;
-                manifest["idinnoprecedente"] = Json.Testofnz(tipo, "idinnoprecedente", "");
-                manifest["posizioniprecedenti"] = Json.Listatestifnz(tipo, "posizioniprecedenti");
+                manifest["idinnoprecedente"] = Json.Testofnz(installer, "idinnoprecedente", "");
+                manifest["posizioniprecedenti"] = Json.Listatestifnz(installer, "posizioniprecedenti");
                 manifest["exe"] = (object)listaexe;
-                manifest["processidachiudere"] = Json.Listatestifnz(tipo, "processidachiudere");
+                manifest["processidachiudere"] = Json.Listatestifnz(installer, "processidachiudere");
                 List<object> ns = new List<object>();
                 foreach (string v in Json.Listatestifnz(c, "nonsovrascrivere"))
                 {
@@ -409,15 +409,15 @@ namespace InstallerDorlaFen
                 manifest["chiusuraprogrammi"] = Json.Oggettofnz(c, "chiusuraprogrammi");
                 manifest["migrazione"] = Json.Testofnz(c, "migrazione", "chiedi");
                 manifest["avvioautomatico"] = Json.Oggettofnz(c, "avvioautomatico");
-                manifest["firewall"] = Json.Listafnz(tipo, "firewall");
-                manifest["menucontestuale"] = (object)htmlext;
+                manifest["firewall"] = Json.Listafnz(installer, "firewall");
+                manifest["menucontestuale"] = (object)vocimenu;
                 manifest["scorciatoiadisinstalla"] = Json.Boolfnz(c, "scorciatoiadisinstalla", false);
                 manifest["epuradorlafen"] = epura;
                 manifest["logattivo"] = Json.Boolfnz(c, "logattivo", false);
                 manifest["numerofile"] = (long)elenco.Count;
                 manifest["dimensionetotale"] = totale;
 
-                string lic = Json.Testofnz(tipo, "licenza", "");
+                string lic = Json.Testofnz(installer, "licenza", "");
                 if (lic.Length > 0)
                 {
                     string filelic = Path.Combine(progetto, Percorsi.Osfnz(lic));
@@ -427,7 +427,7 @@ namespace InstallerDorlaFen
                     }
                     manifest["licenzatesto"] = File.ReadAllText(filelic, Encoding.UTF8);
                 }
-                string lg = Json.Testofnz(tipo, "logo", "");
+                string lg = Json.Testofnz(installer, "logo", "");
                 if (lg.Length > 0)
                 {
                     string filelogo = Path.Combine(progetto, Percorsi.Osfnz(lg));
@@ -463,7 +463,7 @@ namespace InstallerDorlaFen
                         info["CompanyName"] = editore;
                         info["FileVersion"] = versione;
                         info["ProductVersion"] = versione;
-                        info["OriginalFilename"] = fileinstaller;
+                        info["OriginalFilename"] = nomefilesetup;
                         info["LegalCopyright"] = editore;
                         RisorseExe.Applicafnz(stubTemp, Path.Combine(progetto, Percorsi.Osfnz(iconasetup)), info, versione);
                         datistub = File.ReadAllBytes(stubTemp);

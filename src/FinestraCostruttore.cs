@@ -98,9 +98,9 @@ public class FinestraCostruttore : Form
 
     private TextBox Campofnz(string etichetta, string suggerimento, string sfoglia)
     {
-        bool boh = sfoglia.Length > 0;
-        CampoUI c = Impagina.Campofnz(etichetta, suggerimento, false, 0, boh, "...");
-        if (boh) { TextBox tt = c.campo; string modo = sfoglia; c.sfoglia.Click += delegate { Sfogliafnz(tt, modo); }; }
+        bool conpulsante = sfoglia.Length > 0;
+        CampoUI c = Impagina.Campofnz(etichetta, suggerimento, false, 0, conpulsante, "...");
+        if (conpulsante) { TextBox tt = c.campo; string modo = sfoglia; c.sfoglia.Click += delegate { Sfogliafnz(tt, modo); }; }
         Impagina.Aggiungifnz(corpo, c.pannello);
         return c.campo;
     }
@@ -308,12 +308,12 @@ public class FinestraCostruttore : Form
         {
             return;
         }
-        string dork = Relativofnz(tprogetto.Text, file);
+        string valore = Relativofnz(tprogetto.Text, file);
         if (modo == "exe")
         {
-            dork = Path.GetFileName(file);
+            valore = Path.GetFileName(file);
         }
-        t.Text = dork;
+        t.Text = valore;
         if (modo == "exe" && tnomeexe.Text.Length == 0)
         {
             tnomeexe.Text = Path.GetFileNameWithoutExtension(file);
@@ -397,10 +397,10 @@ public class FinestraCostruttore : Form
         exelista.Clear();
         foreach (object o in Json.Listafnz(originale, "exe"))
         {
-            Dictionary<string, object> quadro = o as Dictionary<string, object>;
-            if (quadro != null)
+            Dictionary<string, object> voce = o as Dictionary<string, object>;
+            if (voce != null)
             {
-                exelista.Add(quadro);
+                exelista.Add(voce);
             }
         }
         Aggiornalistafnz(exelista.Count > 0 ? 0 : -1);
@@ -551,10 +551,10 @@ public class FinestraCostruttore : Form
             }
             else
             {
-                Dictionary<string, object> tronco = Json.Nuovooggettofnz();
-                tronco["da"] = r.Substring(0, prima).Trim();
-                tronco["a"] = r.Substring(prima + 2).Trim();
-                includi.Add(tronco);
+                Dictionary<string, object> coppia = Json.Nuovooggettofnz();
+                coppia["da"] = r.Substring(0, prima).Trim();
+                coppia["a"] = r.Substring(prima + 2).Trim();
+                includi.Add(coppia);
             }
         }
         if (includi.Count > 0)

@@ -130,9 +130,9 @@ namespace InstallerDorlaFen
         void Avviafnz()
         {
             Dictionary<String, Object> installazione = Json.Oggettofnz(dati, "installazione");
-            bool ftutti = Json.Testofnz(installazione, "modo", "utente") == "tutti";
+            bool tutti = Json.Testofnz(installazione, "modo", "utente") == "tutti";
 
-            if (ftutti && !sistema.Eamministratorefnz())
+            if (tutti && !sistema.Eamministratorefnz())
             {
                 Avvio.Rilasciafnz();
                 String param = "/avviodiretto" + (cdati.Checked ? " /rimuovidati" : "");

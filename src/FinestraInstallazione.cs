@@ -345,13 +345,13 @@ namespace InstallerDorlaFen
             Impagina.Aggiungifnz(p, intestazione);
 
             int altezzarigasp = Tema.Altezzaspuntafnz(Tema.Fontfnz(9.5f, false)) + 4;
-            for (int ref_ = 0; ref_ < exe.Count; ref_++)
+            for (int i = 0; i < exe.Count; i++)
             {
                 ColonnePanel riga = new ColonnePanel(4, altezzarigasp);
-                Label nome = Testofnz(Json.Testofnz(exe[ref_], "nome", "Programma"), 24, false, 9.5f, false);
-                CheckBox c1 = Tema.Spuntafnz("", 0, 0, 0, ref_ < scelte.menu.Count && scelte.menu[ref_]);
-                CheckBox c2 = Tema.Spuntafnz("", 0, 0, 0, ref_ < scelte.desktop.Count && scelte.desktop[ref_]);
-                CheckBox c3 = Tema.Spuntafnz("", 0, 0, 0, ref_ < scelte.avvio.Count && scelte.avvio[ref_]);
+                Label nome = Testofnz(Json.Testofnz(exe[i], "nome", "Programma"), 24, false, 9.5f, false);
+                CheckBox c1 = Tema.Spuntafnz("", 0, 0, 0, i < scelte.menu.Count && scelte.menu[i]);
+                CheckBox c2 = Tema.Spuntafnz("", 0, 0, 0, i < scelte.desktop.Count && scelte.desktop[i]);
+                CheckBox c3 = Tema.Spuntafnz("", 0, 0, 0, i < scelte.avvio.Count && scelte.avvio[i]);
                 riga.Controls.Add(nome);
                 riga.Controls.Add(c1);
                 riga.Controls.Add(c2);

@@ -56,8 +56,8 @@ namespace InstallerDorlaFen
             corpo.SuspendLayout();
             foreach (Control x in corpo.Controls)
             {
-                int molt = larghezza - x.Margin.Left - x.Margin.Right;
-                if (molt > 0) { x.Width = molt; }
+                int w = larghezza - x.Margin.Left - x.Margin.Right;
+                if (w > 0) { x.Width = w; }
             }
             corpo.ResumeLayout(false);
             corpo.PerformLayout();
@@ -102,9 +102,9 @@ namespace InstallerDorlaFen
         {
             CampoUI r = new CampoUI();
             int h = multilinea ? Math.Max(40, altezza) : 26;
-            Panel conteiner = new Panel();
-            conteiner.Height = 20 + h + 2;
-            conteiner.BackColor = Color.Transparent;
+            Panel contenitore = new Panel();
+            contenitore.Height = 20 + h + 2;
+            contenitore.BackColor = Color.Transparent;
 
             Label lbl = new Label();
             lbl.AutoSize = false;
@@ -149,9 +149,9 @@ namespace InstallerDorlaFen
                 dest.Controls.Add(casella);
             }
 
-            conteiner.Controls.Add(dest);
-            conteiner.Controls.Add(lbl);
-            r.pannello = conteiner;
+            contenitore.Controls.Add(dest);
+            contenitore.Controls.Add(lbl);
+            r.pannello = contenitore;
             r.campo = casella;
             return r;
         }

@@ -111,20 +111,20 @@ public static class RisorseExe {
         }
         int conteggio = BitConverter.ToUInt16(dati, 4);
         int miglioredimensione = -1;
-        int migliorevalore = 0, migliorelunghezza = 0;
+        int miglioreposizione = 0, migliorelunghezza = 0;
         for (int i = 0; i < conteggio; i++) {
             int p = 6 + i * 16;
             int dim = dati[p] != 0 ? dati[p] : 256;
             if (dim > miglioredimensione) {
                 miglioredimensione = dim;
                 migliorelunghezza = (int)BitConverter.ToUInt32(dati, p + 8);
-                migliorevalore = (int)BitConverter.ToUInt32(dati, p + 12);
+                miglioreposizione = (int)BitConverter.ToUInt32(dati, p + 12);
             }
         }
-        byte[] genitore = new byte[migliorelunghezza];
-        Array.Copy(dati, migliorevalore, genitore, 0, migliorelunghezza);
-        if (genitore.Length > 8 && genitore[0] == 0x89 && genitore[1] == 0x50) {
-            return new Bitmap(new MemoryStream(genitore));
+        byte[] immagine = new byte[migliorelunghezza];
+        Array.Copy(dati, miglioreposizione, immagine, 0, migliorelunghezza);
+        if (immagine.Length > 8 && immagine[0] == 0x89 && immagine[1] == 0x50) {
+            return new Bitmap(new MemoryStream(immagine));
         }
         using (MemoryStream m = new MemoryStream(dati))
         using (Icon icona = new Icon(m, new Size(miglioredimensione, miglioredimensione))) {
@@ -216,10 +216,10 @@ public static class RisorseExe {
             int p = 6 + i * 16;
             if (p + 16 > ico.Length) throw new ErroreStrumento(1, "File .ico troncato.");
             uint lunghezza = BitConverter.ToUInt32(ico, p + 8);
-            uint valore = BitConverter.ToUInt32(ico, p + 12);
-            if (valore + lunghezza > ico.Length) throw new ErroreStrumento(1, "File .ico troncato.");
+            uint posizione = BitConverter.ToUInt32(ico, p + 12);
+            if (posizione + lunghezza > ico.Length) throw new ErroreStrumento(1, "File .ico troncato.");
             byte[] immagine = new byte[lunghezza];
-            Array.Copy(ico, valore, immagine, 0, lunghezza);
+            Array.Copy(ico, posizione, immagine, 0, lunghezza);
             immagini.Add(immagine);
             w.Write(ico, p, 12);
             w.Write((ushort)(primoid + i));
@@ -433,22 +433,22 @@ public static class FinestraImpostazioni {
             TextBox tutente = Tema.Campofnz(0, y, 540, false);
             tutente.Text = Json.Testofnz(generale, "cartellabaseutente", "");
             cont.Controls.Add(tutente);
-            Button por1 = Tema.Pulsantefnz("...", false, 44);
-            por1.Left = 548;
-            por1.Top = y - 2;
-            por1.Height = 28;
-            cont.Controls.Add(por1);
+            Button sfoglia1 = Tema.Pulsantefnz("...", false, 44);
+            sfoglia1.Left = 548;
+            sfoglia1.Top = y - 2;
+            sfoglia1.Height = 28;
+            cont.Controls.Add(sfoglia1);
             y += 34;
             cont.Controls.Add(Tema.Etichettafnz("Cartella di installazione per tutti gli utenti", 0, y, 560, false));
             y += 22;
             TextBox ttutti = Tema.Campofnz(0, y, 540, false);
             ttutti.Text = Json.Testofnz(generale, "cartellabasetutti", "");
             cont.Controls.Add(ttutti);
-            Button por2 = Tema.Pulsantefnz("...", false, 44);
-            por2.Left = 548;
-            por2.Top = y - 2;
-            por2.Height = 28;
-            cont.Controls.Add(por2);
+            Button sfoglia2 = Tema.Pulsantefnz("...", false, 44);
+            sfoglia2.Left = 548;
+            sfoglia2.Top = y - 2;
+            sfoglia2.Height = 28;
+            cont.Controls.Add(sfoglia2);
             y += 38;
             EventHandler cliccartella1 = new EventHandler(delegate {
                 string p = SelettoreRisorsa.Mostrafnz(f, "cartella", null, tutente.Text);
@@ -458,8 +458,8 @@ public static class FinestraImpostazioni {
                 string p = SelettoreRisorsa.Mostrafnz(f, "cartella", null, ttutti.Text);
                 if (p != null) ttutti.Text = p;
             });
-            por1.Click += cliccartella1;
-            por2.Click += cliccartella2;
+            sfoglia1.Click += cliccartella1;
+            sfoglia2.Click += cliccartella2;
             cont.Controls.Add(Tema.Etichettafnz("Modo di installazione (scelta = decide l'utente)", 0, y, 300, false));
             cont.Controls.Add(Tema.Etichettafnz("Predefinito", 330, y, 200, false));
             y += 22;

@@ -230,8 +230,8 @@ namespace InstallerDorlaFen
                     {
                         if (string.Equals(Path.GetFileName(vecchio), nomelnk, StringComparison.OrdinalIgnoreCase))
                         {
-                            string dovraera = Path.GetDirectoryName(vecchio) ?? "";
-                            if (Stessacartellafnz(dovraera, desktop) || Stessacartellafnz(dovraera, desktopTutti))
+                            string dovera = Path.GetDirectoryName(vecchio) ?? "";
+                            if (Stessacartellafnz(dovera, desktop) || Stessacartellafnz(dovera, desktopTutti))
                             {
                                 desk = true;
                                 break;
@@ -323,11 +323,11 @@ namespace InstallerDorlaFen
             }
 
             // ------------------------- File aperti: chiusura
-            List<string> nomidaprotegreDestinazione = new List<string>();
-            nomidaprotegreDestinazione.Add(cartella);
+            List<string> cartelleDaControllare = new List<string>();
+            cartelleDaControllare.Add(cartella);
             foreach (Esistente e in esistenti)
             {
-                nomidaprotegreDestinazione.Add(e.cartella);
+                cartelleDaControllare.Add(e.cartella);
             }
             List<string> exeDelProgramma = new List<string>();
             foreach (object exe in Json.Listafnz(manifesto, "exe"))
@@ -338,21 +338,21 @@ namespace InstallerDorlaFen
             OpzioniChiusura opzioni = OpzioniChiusura.Dalmanifestofnz(manifesto, sc.chiusuramodo);
             progresso(5, "Controllo dei programmi in esecuzione...");
 
-            List<InfoProcesso> processizavorra = Chiusura.Cercafnz(sistema, nomidaprotegreDestinazione,
+            List<InfoProcesso> processidachiudere = Chiusura.Cercafnz(sistema, cartelleDaControllare,
                 exeDelProgramma, Json.Listatestifnz(manifesto, "processidachiudere"),
                 System.Diagnostics.Process.GetCurrentProcess().Id);
-            Registro.Scrivifnz("Motore", "processi da chiudere trovati", "OK", Chiusura.Descrivifnz(processizavorra));
+            Registro.Scrivifnz("Motore", "processi da chiudere trovati", "OK", Chiusura.Descrivifnz(processidachiudere));
 
-            List<string> nonchiudibili = new List<string>();
-            bool ok = Chiusura.Chiudifnz(sistema, processizavorra, opzioni, chiedichiusura,
-                delegate(string m) { progresso(6, m); }, nonchiudibili);
+            List<string> percorsichiusi = new List<string>();
+            bool ok = Chiusura.Chiudifnz(sistema, processidachiudere, opzioni, chiedichiusura,
+                delegate(string m) { progresso(6, m); }, percorsichiusi);
             if (!ok)
             {
-                Registro.Scrivifnz("Motore", "chiusura programmi", "WARN", "ancora aperti dopo la chiusura: " + Chiusura.Descrivivivifnz(sistema, processizavorra) + " -> codice 5");
+                Registro.Scrivifnz("Motore", "chiusura programmi", "WARN", "ancora aperti dopo la chiusura: " + Chiusura.Descrivivivifnz(sistema, processidachiudere) + " -> codice 5");
                 throw new ErroreStrumento(5,
                     "Alcuni programmi sono ancora aperti e non e' stato possibile chiuderli. Chiudili e riprova.");
             }
-            Registro.Scrivifnz("Motore", "chiusura", "OK", processizavorra.Count + " processi: " + Chiusura.Descrivifnz(processizavorra));
+            Registro.Scrivifnz("Motore", "chiusura", "OK", processidachiudere.Count + " processi: " + Chiusura.Descrivifnz(processidachiudere));
 
             // ------------------------- Cattura il manifesto precedente PRIMA di sovrascrivere
             // Dopo l'estrazione verrebbe distrutto: non sapremmo piu' cosa ripulire. Lo stesso
@@ -422,8 +422,8 @@ namespace InstallerDorlaFen
                     }
                     string rel = Percorsi.Normalizzafnz(e.FullName);
                     string dest = Percorsi.Destinazionesicurafnz(cartella, rel);
-                    bool gianiente = File.Exists(dest) && Percorsi.Corrispondeunofnz(rel, conservati);
-                    if (!gianiente)
+                    bool conservato = File.Exists(dest) && Percorsi.Corrispondeunofnz(rel, conservati);
+                    if (!conservato)
                     {
                         string cartelladest = Path.GetDirectoryName(dest);
                         Directory.CreateDirectory(cartelladest);
@@ -432,7 +432,7 @@ namespace InstallerDorlaFen
                     }
                     filescritti.Add(rel);
                     fatto += e.Length;
-                    progresso(15 + (int)(totale == 0 ? 55 : fatto * 55 / totale), (gianiente ? "Conservato: " : "Copia: ") + rel);
+                    progresso(15 + (int)(totale == 0 ? 55 : fatto * 55 / totale), (conservato ? "Conservato: " : "Copia: ") + rel);
                 }
             }
             Registro.Scrivifnz("Motore", "estrazione", "OK", filescritti.Count + " file");
@@ -611,22 +611,22 @@ namespace InstallerDorlaFen
                 {
                     foreach (object regola in firewall)
                     {
-                        string nompregola = nomeapp + " - " + Json.Testofnz(regola, "nome", "regola");
+                        string nomeregola = nomeapp + " - " + Json.Testofnz(regola, "nome", "regola");
                         string protocollo = Json.Testofnz(regola, "protocollo", "TCP").ToUpperInvariant();
                         string porta = Json.Testofnz(regola, "porta", "");
                         string exe = Json.Testofnz(regola, "exe", "");
                         string uscita;
                         // Prima si toglie l'eventuale regola rimasta da un'installazione precedente
                         // con gli stessi dati, cosi' non resta tutta una serie di voci uguali.
-                        sistema.Eseguicomandofnz("netsh.exe", "advfirewall firewall delete rule name=\"" + nompregola + "\"", out uscita);
-                        string comando = "advfirewall firewall add rule name=\"" + nompregola + "\" dir=in action=allow protocol=" + protocollo + (porta.Length > 0 ? " localport=" + porta : "") + (exe.Length > 0 ? " program=\"" + Path.Combine(cartella, Percorsi.Osfnz(exe)) + "\"" : "");
+                        sistema.Eseguicomandofnz("netsh.exe", "advfirewall firewall delete rule name=\"" + nomeregola + "\"", out uscita);
+                        string comando = "advfirewall firewall add rule name=\"" + nomeregola + "\" dir=in action=allow protocol=" + protocollo + (porta.Length > 0 ? " localport=" + porta : "") + (exe.Length > 0 ? " program=\"" + Path.Combine(cartella, Percorsi.Osfnz(exe)) + "\"" : "");
                         if (sistema.Eseguicomandofnz("netsh.exe", comando, out uscita) == 0)
                         {
-                            firewallcreato.Add(nompregola);
+                            firewallcreato.Add(nomeregola);
                         }
                         else
                         {
-                            ris.avvisi.Add("Regola firewall non creata: " + nompregola);
+                            ris.avvisi.Add("Regola firewall non creata: " + nomeregola);
                         }
                     }
                 }
@@ -655,9 +655,9 @@ namespace InstallerDorlaFen
                 {
                     bersagli.Add(Globali.glochiaveclassicartelle);
                 }
-                foreach (string vecchio in bersagli)
+                foreach (string bersaglio in bersagli)
                 {
-                    string chiaveV = vecchio + "\\" + nomechiave;
+                    string chiaveV = bersaglio + "\\" + nomechiave;
                     try
                     {
                         sistema.Scriviregistrofnz(radiceAvvio, chiaveV, "", testo, "sz");
@@ -713,7 +713,7 @@ namespace InstallerDorlaFen
 
             string chiave = Chiaveregistrofnz();
             string exeprinc = exeElenco.Count > 0 ? Path.Combine(cartella, Percorsi.Osfnz(Json.Testofnz(exeElenco[0], "file", ""))) : "";
-            string disdsinst = "\"" + Path.Combine(cartella, Globali.glonomefiledisinstalla) + "\"";
+            string comandodisinstalla = "\"" + Path.Combine(cartella, Globali.glonomefiledisinstalla) + "\"";
             sistema.Scriviregistrofnz(radiceAvvio, chiave, "DisplayName", nomeapp, "sz");
             sistema.Scriviregistrofnz(radiceAvvio, chiave, "DisplayVersion", Json.Testofnz(manifesto, "versione", ""), "sz");
             sistema.Scriviregistrofnz(radiceAvvio, chiave, "Publisher", Json.Testofnz(manifesto, "editore", ""), "sz");
@@ -722,8 +722,8 @@ namespace InstallerDorlaFen
             {
                 sistema.Scriviregistrofnz(radiceAvvio, chiave, "DisplayIcon", exeprinc, "sz");
             }
-            sistema.Scriviregistrofnz(radiceAvvio, chiave, "UninstallString", disdsinst, "sz");
-            sistema.Scriviregistrofnz(radiceAvvio, chiave, "QuietUninstallString", disdsinst + " /silenzioso", "sz");
+            sistema.Scriviregistrofnz(radiceAvvio, chiave, "UninstallString", comandodisinstalla, "sz");
+            sistema.Scriviregistrofnz(radiceAvvio, chiave, "QuietUninstallString", comandodisinstalla + " /silenzioso", "sz");
             sistema.Scriviregistrofnz(radiceAvvio, chiave, "URLInfoAbout", Json.Testofnz(manifesto, "sito", ""), "sz");
             sistema.Scriviregistrofnz(radiceAvvio, chiave, "InstallDate", DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture), "sz");
             sistema.Scriviregistrofnz(radiceAvvio, chiave, "NoModify", "1", "dword");
@@ -790,7 +790,7 @@ namespace InstallerDorlaFen
             // Si riaprono i programmi chiusi prima dell'installazione, se il file c'e' ancora.
             if (opzioni.riapri)
             {
-                foreach (string chiuso in nonchiudibili)
+                foreach (string chiuso in percorsichiusi)
                 {
                     if (avviati.Exists(a => string.Equals(a, chiuso, StringComparison.OrdinalIgnoreCase)) || !File.Exists(chiuso))
                     {
