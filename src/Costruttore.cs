@@ -159,7 +159,7 @@ namespace InstallerDorlaFen
             throw new ErroreStrumento(1, "Valore non valido per '" + campo + "': '" + valore + "' (ammessi: " + string.Join(", ", ammessi) + ").");
         }
 
-        // ----- Costruzione del risultato (modo Std) -----
+        // ----- Costruzione del risultato -----
 
         /// <summary>Costruisce il file di installazione e lo scrive nella cartella di uscita. Restituisce il percorso del risultato.</summary>
         public static string Costruiscifnz(OpzioniCostruzione o, Action<string> scrivi)
@@ -394,7 +394,7 @@ namespace InstallerDorlaFen
                 manifest["iconacollegamenti"] = iconarel;
                 manifest["idinnoprecedente"] = Json.Testofnz(installer, "idinnoprecedente", "");
                 manifest["posizioniprecedenti"] = Json.Listatestifnz(installer, "posizioniprecedenti");
-                manifest["exe"] = (object)listaexe;
+                manifest["exe"] = listaexe;
                 manifest["processidachiudere"] = Json.Listatestifnz(installer, "processidachiudere");
                 List<object> ns = new List<object>();
                 foreach (string v in Json.Listatestifnz(c, "nonsovrascrivere"))
@@ -410,7 +410,7 @@ namespace InstallerDorlaFen
                 manifest["migrazione"] = Json.Testofnz(c, "migrazione", "chiedi");
                 manifest["avvioautomatico"] = Json.Oggettofnz(c, "avvioautomatico");
                 manifest["firewall"] = Json.Listafnz(installer, "firewall");
-                manifest["menucontestuale"] = (object)vocimenu;
+                manifest["menucontestuale"] = vocimenu;
                 manifest["scorciatoiadisinstalla"] = Json.Boolfnz(c, "scorciatoiadisinstalla", false);
                 manifest["epuradorlafen"] = epura;
                 manifest["logattivo"] = Json.Boolfnz(c, "logattivo", false);

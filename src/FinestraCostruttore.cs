@@ -100,7 +100,7 @@ public class FinestraCostruttore : Form
     {
         bool conpulsante = sfoglia.Length > 0;
         CampoUI c = Impagina.Campofnz(etichetta, suggerimento, false, 0, conpulsante, "...");
-        if (conpulsante) { TextBox tt = c.campo; string modo = sfoglia; c.sfoglia.Click += delegate { Sfogliafnz(tt, modo); }; }
+        if (conpulsante) { c.sfoglia.Click += delegate { Sfogliafnz(c.campo, sfoglia); }; }
         Impagina.Aggiungifnz(corpo, c.pannello);
         return c.campo;
     }
@@ -278,8 +278,7 @@ public class FinestraCostruttore : Form
         {
             return completo;
         }
-        string base2 = basecartella.TrimEnd('\\', '/');
-        string prefisso = base2 + Path.DirectorySeparatorChar;
+        string prefisso = basecartella.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
         if (completo.StartsWith(prefisso, StringComparison.OrdinalIgnoreCase))
         {
             return completo.Substring(prefisso.Length);

@@ -71,7 +71,7 @@ namespace InstallerDorlaFen
                 Percorsi.Nomeepuratofnz(nome, Json.Boolfnz(dati, "epuradorlafen", true)),
                 logo,
                 Json.Testofnz(dati, "sito", Globali.glosito),
-                delegate(Object o, EventArgs e) { Aiutofnz(o, e); }, null);
+                Aiutofnz, null);
             PiedeFirma firma = new PiedeFirma(this);
 
             Controls.Add(corpo);
@@ -152,7 +152,6 @@ namespace InstallerDorlaFen
             }
 
             bool rimuovi = cdati.Checked;
-            String percorso = percorsodisinstalla;
             cdati.Visible = false;
             ltitolo.Text = "Disinstallazione in corso...";
             barra.Visible = true;
@@ -161,21 +160,19 @@ namespace InstallerDorlaFen
             bchiudi.Enabled = false;
             inelaborazione = true;
 
-            Disinstallatore d = new Disinstallatore(sistema, cartella,
-                delegate(int pc, String msg) { Aggiornafnz(pc, msg); },
-                delegate(List<InfoProcesso> lista) { return Chiedifnz(lista); });
+            Disinstallatore d = new Disinstallatore(sistema, cartella, Aggiornafnz, Chiedifnz);
 
             new Thread(delegate()
             {
                 RisultatoOperazione r = null;
                 ErroreStrumento err = null;
                 Exception imp = null;
-                try { r = d.Disinstallafnz(rimuovi, percorso); }
+                try { r = d.Disinstallafnz(rimuovi, percorsodisinstalla); }
                 catch (ErroreStrumento e) { err = e; }
                 catch (Exception e) { imp = e; }
                 try
                 {
-                    BeginInvoke((Delegate)new Action(delegate() { Finefnz(r, err, imp); }));
+                    BeginInvoke(new Action(delegate() { Finefnz(r, err, imp); }));
                 }
                 catch { }
             }) { IsBackground = true }.Start();
@@ -186,7 +183,7 @@ namespace InstallerDorlaFen
             if (IsDisposed || !IsHandleCreated) { return; }
             try
             {
-                BeginInvoke((Delegate)new Action(delegate()
+                BeginInvoke(new Action(delegate()
                 {
                     barra.Valorebarrafnz = p;
                     lstato.Text = m;
@@ -204,7 +201,7 @@ namespace InstallerDorlaFen
             {
                 sb.AppendLine(p.nome);
             }
-            Invoke((Delegate)new Action(delegate()
+            Invoke(new Action(delegate()
             {
                 risposta = Messaggio.Mostrafnz(this, "Programmi in esecuzione", sb.ToString(),
                     "avviso", new String[] { "Chiudi i programmi", "Annulla" }) == 0;

@@ -580,8 +580,7 @@ namespace InstallerDorlaFen
                 {
                     if (!Pacchetto.Verificaintegritafnz(percorsosetup, dati))
                         throw new ErroreStrumento(3, "Il file di installazione è danneggiato o incompleto. Scaricalo di nuovo.");
-                    byte[] fileeseguibiledipulito = Pacchetto.Leggistubpulitofnz(percorsosetup);
-                    risultato = motore.Installafnz(scelte, () => Pacchetto.Aprizipfnz(percorsosetup, dati), fileeseguibiledipulito);
+                    risultato = motore.Installafnz(scelte, () => Pacchetto.Aprizipfnz(percorsosetup, dati), Pacchetto.Leggistubpulitofnz(percorsosetup));
                 }
                 catch (ErroreStrumento ex) { errore = ex; }
                 catch (Exception ex) { inatteso = ex; }

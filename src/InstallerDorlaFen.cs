@@ -307,12 +307,11 @@ public static class RisorseExe {
         try {
             int[] tipi = { 3, 14 };
             foreach (int tipo in tipi) {
-                int tipocorr = tipo;
                 EnumResourceNames(m, (IntPtr)tipo, delegate(IntPtr mod, IntPtr t, IntPtr nome, IntPtr param) {
                     if (((long)nome) >> 16 == 0) {
                         int id = (int)nome;
                         EnumResourceLanguages(mod, t, nome, delegate(IntPtr mm, IntPtr tt, IntPtr nn, ushort l, IntPtr pp) {
-                            res.Add(new int[] { tipocorr, id, (int)l });
+                            res.Add(new int[] { tipo, id, (int)l });
                             return true;
                         }, IntPtr.Zero);
                     }
@@ -450,16 +449,14 @@ public static class FinestraImpostazioni {
             sfoglia2.Height = 28;
             cont.Controls.Add(sfoglia2);
             y += 38;
-            EventHandler cliccartella1 = new EventHandler(delegate {
+            sfoglia1.Click += delegate {
                 string p = SelettoreRisorsa.Mostrafnz(f, "cartella", null, tutente.Text);
                 if (p != null) tutente.Text = p;
-            });
-            EventHandler cliccartella2 = new EventHandler(delegate {
+            };
+            sfoglia2.Click += delegate {
                 string p = SelettoreRisorsa.Mostrafnz(f, "cartella", null, ttutti.Text);
                 if (p != null) ttutti.Text = p;
-            });
-            sfoglia1.Click += cliccartella1;
-            sfoglia2.Click += cliccartella2;
+            };
             cont.Controls.Add(Tema.Etichettafnz("Modo di installazione (scelta = decide l'utente)", 0, y, 300, false));
             cont.Controls.Add(Tema.Etichettafnz("Predefinito", 330, y, 200, false));
             y += 22;
@@ -520,7 +517,7 @@ public static class FinestraImpostazioni {
             Button salva = Tema.Pulsantefnz("Salva", true, 108);
             salva.Top = 12; annulla.Top = 12;
             annulla.Left = 516;
-            salva.Left = annulla.Left - 8 - 108;
+            salva.Left = annulla.Left - Impagina.glogap - 108;
             piede.Controls.Add(salva);
             piede.Controls.Add(annulla);
             annulla.Click += delegate { f.Close(); };

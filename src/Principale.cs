@@ -421,7 +421,7 @@ namespace InstallerDorlaFen
             foreach (string f in file)
             {
                 n++;
-                progresso(35 + (int)(file.Count == 0 ? 50 : n * 50 / file.Count), f);
+                progresso(35 + (file.Count == 0 ? 50 : n * 50 / file.Count), f);
                 if (rimuovidati || !Percorsi.Corrispondeunofnz(f, protetti))
                 {
                     try

@@ -225,9 +225,8 @@ namespace InstallerDorlaFen
             {
                 // Gli errori si leggono a parte: se il loro buffer si riempie il programma non finisce l'uscita.
                 System.Threading.Tasks.Task<string> errori = p.StandardError.ReadToEndAsync();
-                string testo = p.StandardOutput.ReadToEnd() + errori.Result;
+                uscita = p.StandardOutput.ReadToEnd() + errori.Result;
                 p.WaitForExit();
-                uscita = testo;
                 return p.ExitCode;
             }
         }
