@@ -11,7 +11,7 @@ namespace InstallerDorlaFen
         public static string glocartellastrumento = "";       // cartella dello strumento (dell'applicazione da installare)
         public static string gloversionestrumento = "";        // letta da app.json
         public static string glosito = "https://dorlafen.example";
-        public static string glocreditofnzformato = "Analyst: DorlaFen | Dev: Claude AI | v{0} | CC BY 4.0 - dorlafen.example";
+        public static string glocreditoformato = "Analyst: DorlaFen | Dev: Claude AI | v{0} | CC BY 4.0 - dorlafen.example";
         public static string glonomefilelogodorlafen = "DorlaFen.png";
 
         public static bool glologattivo = false;             // attivo SOLO se cfg_generale lo dice

@@ -201,7 +201,7 @@ namespace InstallerDorlaFen
             Height = 22;
             AutoSize = false;
             TextAlign = ContentAlignment.MiddleCenter;
-            Text = string.Format(Globali.glocreditofnzformato, Globali.gloversionestrumento);
+            Text = string.Format(Globali.glocreditoformato, Globali.gloversionestrumento);
             Font = Tema.Fontfnz(8f, false);
             ForeColor = Tema.glonota;
             BackColor = form.BackColor;
